@@ -1,0 +1,37 @@
+using Microsoft.Win32;
+
+namespace SarSetup
+{
+    /// <summary>
+    /// Members take implicit values from zero in declared order, so inserting one renumbers those
+    /// after it.
+    /// </summary>
+    internal enum DriverState
+    {
+        Loaded,
+        NotLoaded,
+        NotRegistered,
+        Unknown
+    }
+
+    internal enum SarAsioKind
+    {
+        Missing,
+        Official,
+        ModifiedSame,
+        ModifiedOther,
+        Unknown
+    }
+
+    internal enum SetupAction
+    {
+        InstallSar,
+        InstallSarAsio,
+        InstallSarHost,
+        UninstallSarHost,
+        RestoreSarAsio,
+        UninstallSar,
+        RemoveSarLeftovers,
+        RemoveDriverCertificate
+    }
+}
