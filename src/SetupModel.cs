@@ -14,15 +14,6 @@ namespace SarSetup
         Unknown
     }
 
-    internal enum SarAsioKind
-    {
-        Missing,
-        Official,
-        ModifiedSame,
-        ModifiedOther,
-        Unknown
-    }
-
     internal enum SetupAction
     {
         InstallSar,
