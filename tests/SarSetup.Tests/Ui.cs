@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -24,22 +25,44 @@ namespace SarSetup.Tests
 
         private readonly HashSet<Form> seen = new HashSet<Form>();
 
-        /// <summary>Runs body on its own STA thread, as the program's UI thread.</summary>
+        /// <summary>
+        /// The program's UI thread: one for the whole run, since Mono's WinForms posts every
+        /// await's continuation to the first thread that used it.
+        /// </summary>
+        private static readonly BlockingCollection<Action> Work = StartThread();
+
+        private static BlockingCollection<Action> StartThread()
+        {
+            var work = new BlockingCollection<Action>();
+            var thread = new Thread(() =>
+            {
+                foreach (Action action in work.GetConsumingEnumerable())
+                {
+                    action();
+                }
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
+        /// <summary>Runs body on the UI thread, answering the dialogs it opens.</summary>
         public static void Run(Action<Ui> body)
         {
             Exception failure = null;
-            var thread = new Thread(() =>
+            using (var done = new ManualResetEventSlim())
             {
-                var ui = new Ui();
-                var timer = new System.Windows.Forms.Timer { Interval = 100 };
-                timer.Tick += (sender, e) => ui.HandleDialogs();
-                timer.Start();
-                try { body(ui); } catch (Exception ex) { failure = ex; }
-                finally { timer.Dispose(); }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
+                Work.Add(() =>
+                {
+                    var ui = new Ui();
+                    var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                    timer.Tick += (sender, e) => ui.HandleDialogs();
+                    timer.Start();
+                    try { body(ui); } catch (Exception ex) { failure = ex; }
+                    finally { timer.Dispose(); done.Set(); }
+                });
+                done.Wait();
+            }
             if (failure != null)
             {
                 throw new Exception(failure.Message, failure);
@@ -57,12 +80,14 @@ namespace SarSetup.Tests
                     Messages.Add(text);
                     List<Button> buttons = All<Button>(form).ToList();
                     string answer = Answer(text) ?? (buttons.Any(b => b.Text == "Yes") ? "Yes" : "OK");
-                    buttons.First(b => b.Text == answer).PerformClick();
+                    form.BeginInvoke((Action)(() => buttons.First(b => b.Text == answer).PerformClick()));
                 }
                 else if (form.Modal)
                 {
+                    // Posted, so that this tick returns and the timer keeps answering the
+                    // dialogs that the handler opens.
                     seen.Add(form);
-                    OnDialog(form);
+                    form.BeginInvoke((Action)(() => OnDialog(form)));
                 }
             }
         }
