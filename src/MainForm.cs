@@ -150,8 +150,9 @@ namespace SarSetup
         {
             const string title = "全部移除";
             RefreshStatus();
-            List<SetupAction> plan = RemovalOrder
-                .Where(action => Prerequisites.Check(action, status, release).NothingToDo == null).ToList();
+            var checks = RemovalOrder.Select(action => new { Action = action, Check = Prerequisites.Check(action, status, release) })
+                .Where(step => step.Check.NothingToDo == null).ToList();
+            List<SetupAction> plan = checks.Select(step => step.Action).ToList();
             if (plan.Count == 0)
             {
                 MessageBox.Show(this, "沒有需要移除的東西。", title, MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -163,12 +164,12 @@ namespace SarSetup
                 MessageBox.Show(this, blocker, title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
+            // The steps' own blockers are checked again before each step runs.
             var combined = new Precheck();
-            foreach (SetupAction action in plan)
+            foreach (var step in checks)
             {
-                Precheck check = Prerequisites.Check(action, status, release);
-                combined.Warnings.AddRange(check.Warnings);
-                combined.Notes.AddRange(check.Notes);
+                combined.Warnings.AddRange(step.Check.Warnings);
+                combined.Notes.AddRange(step.Check.Notes);
             }
             string steps = "會依序進行：" + string.Join("、", plan.Select(SetupActions.Title)) + "。";
             if (!Confirm(title, combined, steps))
@@ -194,18 +195,18 @@ namespace SarSetup
                     {
                         output.Add("「" + stepTitle + "」無法進行：" + check.Blocker);
                         output.Add(title + "在「" + stepTitle + "」停止，之後的步驟沒有執行。");
-                        progress.Announce(string.Join(Environment.NewLine, output));
+                        Announce(output);
                         return;
                     }
                     if (!await RunStepAsync(action, output))
                     {
                         output.Add(title + "在「" + stepTitle + "」停止，之後的步驟沒有執行。");
-                        progress.Announce(string.Join(Environment.NewLine, output));
+                        Announce(output);
                         return;
                     }
                 }
                 output.Add(title + "完成。");
-                progress.Announce(string.Join(Environment.NewLine, output));
+                Announce(output);
             }
             finally
             {
@@ -251,25 +252,25 @@ namespace SarSetup
             if (action == SetupAction.InstallSarHost && !status.SarConfigExists && !CreateConfigForInstall())
             {
                 output.Add("已中止「" + title + "」：沒有儲存 SAR 設定，SarHost 沒有它無法啟動。");
-                progress.Announce(string.Join(Environment.NewLine, output));
+                Announce(output);
                 return false;
             }
             foreach (Func<RunningProcess> start in Steps(action))
             {
                 RunningProcess running = start();
                 output.Add("正在" + title + (running.Description == null ? "" : "（" + running.Description + "）") + "…");
-                progress.Announce(string.Join(Environment.NewLine, output));
+                Announce(output);
                 RunResult result = await running.Task;
                 output.AddRange(result.Output);
                 if (!result.Succeeded)
                 {
                     output.Add("「" + title + "」失敗：" + (result.StartError ?? "結束代碼 " + result.ExitCode) + "。");
-                    progress.Announce(string.Join(Environment.NewLine, output));
+                    Announce(output);
                     return false;
                 }
             }
             output.Add("「" + title + "」完成。");
-            progress.Announce(string.Join(Environment.NewLine, output));
+            Announce(output);
             return true;
         }
 
@@ -365,6 +366,11 @@ namespace SarSetup
             {
                 return "無法刪除 SAR 驅動憑證：" + ex.Message;
             }
+        }
+
+        private void Announce(List<string> output)
+        {
+            progress.Announce(string.Join(Environment.NewLine, output));
         }
 
         private void SetBusy(bool busy)
