@@ -340,8 +340,7 @@ namespace SarSetup
                     File.Delete(file);
                     output.Add("已刪除 " + file + "。");
                 }
-                if (Directory.Exists(StatusDetector.SarDirectory)
-                    && !Directory.EnumerateFileSystemEntries(StatusDetector.SarDirectory).Any())
+                if (StatusDetector.IsSarDirectoryEmpty())
                 {
                     Directory.Delete(StatusDetector.SarDirectory);
                     output.Add("已刪除空的資料夾 " + StatusDetector.SarDirectory + "。");
