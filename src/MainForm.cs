@@ -151,7 +151,9 @@ namespace SarSetup
             const string title = "全部移除";
             RefreshStatus();
             var checks = RemovalOrder.Select(action => new { Action = action, Check = Prerequisites.Check(action, status, release) })
-                .Where(step => step.Check.NothingToDo == null).ToList();
+                .Where(step => step.Check.NothingToDo == null)
+                // 沒有安裝 SAR 時沒有 SarAsio 可以還原，這一步不列入。
+                .Where(step => step.Action != SetupAction.RestoreSarAsio || status.SarInstalled).ToList();
             List<SetupAction> plan = checks.Select(step => step.Action).ToList();
             if (plan.Count == 0)
             {

@@ -158,6 +158,17 @@ namespace SarSetup.Tests
                 Assert.False(SarHostRunning());
                 Assert.False(Directory.Exists(SarFolder));
                 Assert.Contains("SAR 驅動：未安裝。", Ui.StatusLines(form));
+
+                Ui.ClickAndWait(form, "全部移除");
+                Assert.Equal("沒有需要移除的東西。", ui.Messages.Last());
+
+                Machine.InstallSar();
+                Machine.PutModifiedSarAsio();
+                Ui.ClickAndWait(form, SetupActions.Title(SetupAction.UninstallSar));
+                Ui.ClickAndWait(form, "全部移除");
+                Assert.StartsWith("會依序進行：刪除殘留檔案。", ui.Messages.Last());
+                Assert.EndsWith("全部移除完成。", Ui.All<ProgressBox>(form).Single().Text);
+                Assert.False(Directory.Exists(SarFolder));
             });
         }
     }
