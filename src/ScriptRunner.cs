@@ -35,7 +35,7 @@ namespace SarSetup
             var wrapper = "$ErrorActionPreference = 'Stop'; " +
                 "[Console]::OutputEncoding = New-Object System.Text.UTF8Encoding($false); $code = 1; try { & $env:" + ScriptPathVariable +
                 string.Concat(switches.Select(s => " " + s)) +
-                "; if ($null -ne $LASTEXITCODE) { $code = $LASTEXITCODE } } " +
+                "; $code = 0; if ($null -ne $LASTEXITCODE) { $code = $LASTEXITCODE } } " +
                 "catch { Write-Host ('失敗：無法執行腳本：' + $_.Exception.Message) }; exit $code";
 
             var info = new Diagnostics.ProcessStartInfo

@@ -110,6 +110,8 @@ namespace SarSetup.Tests
             RunResult thrown = runner.StartScript("throw.ps1", "-A").Task.Result;
             Assert.False(thrown.Succeeded);
             Assert.Equal("失敗：無法執行腳本：boom", thrown.Output.Single());
+            // A script that ends without exit and runs no native command succeeded.
+            Assert.True(runner.StartScript("throw.ps1").Task.Result.Succeeded);
         }
 
         [Fact]
