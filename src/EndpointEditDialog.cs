@@ -50,13 +50,12 @@ namespace SarSetup
                 Anchor = AnchorStyles.Left,
                 TabIndex = 0,
             };
-            // MaxLength only limits typing. OnOk still runs NameProblem on the trimmed text. The
-            // 63 in AccessibleDescription must be changed together with this one.
-            nameBox.MaxLength = 63;
+            // MaxLength only limits typing. OnOk still runs NameProblem on the trimmed text.
+            nameBox.MaxLength = SarConfigRules.MaxNameLength;
             nameBox.Width = 320;
             nameBox.AccessibleName = "名稱";
             nameBox.AccessibleDescription =
-                "Windows 音效設定裡顯示的裝置名稱，最多 " + 63.ToString()
+                "Windows 音效設定裡顯示的裝置名稱，最多 " + SarConfigRules.MaxNameLength
                 + " 個字元。";
             nameBox.TabIndex = 1;
 

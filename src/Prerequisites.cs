@@ -121,7 +121,7 @@ namespace SarSetup
 
             // The certificate is checked only after the installer matches its hash. Null means the
             // certificate is acceptable; any text becomes the blocker.
-            var certificateError = DriverCertificate.CheckFile(release.PathOf("SarDriverPublisher.cer"));
+            var certificateError = DriverCertificate.CheckFile(release.PathOf(DriverCertificate.FileName));
             if (certificateError != null)
             {
                 result.Blocker = certificateError;
