@@ -74,8 +74,7 @@ namespace SarSetup
         /// <summary>解析文件。回傳 <see cref="JsonObject"/> / <c>List&lt;object&gt;</c> / <c>string</c> / <see cref="JsonNumber"/> / <c>bool</c> / <c>null</c>。</summary>
         public static object Parse(string text)
         {
-            Parser parser = new Parser(text);
-            return parser.ParseDocument();
+            return new Parser(text).ParseDocument();
         }
 
         /// <summary>序列化成鍵排序、兩格縮排的穩定輸出。</summary>

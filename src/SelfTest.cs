@@ -354,8 +354,7 @@ internal static class SelfTest
         Validate(bad, drivers, out errors, out warnings);
         // Exactly one error comes from each of the seven added entries, and the two default
         // devices add none; the two entries named "z" give a warning, not an error.
-        bool sevenErrors = errors.Count == 7;
-        Check(sevenErrors, "七個錯誤（不合法識別碼、重複識別碼、空名稱、名稱太長、聲道 0、聲道 33、控制字元），實際 " +
+        Check(errors.Count == 7, "七個錯誤（不合法識別碼、重複識別碼、空名稱、名稱太長、聲道 0、聲道 33、控制字元），實際 " +
               errors.Count + "：" + string.Join("；", errors));
         Check(warnings.Any(w => w.Contains("沒有選擇底層音效卡")), "沒選音效卡的提醒");
         Check(warnings.Any(w => w.Contains("都叫「z」")), "同名裝置的提醒");
